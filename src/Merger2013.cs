@@ -628,10 +628,8 @@ namespace MergerProject
             branchList = new List<BranchObject>();
             foreach (BranchObject bo in branches)
             {
-                // The root item must contain the project name and must not be deleted. The match
-                // is by substring, so a branch of another project whose path contains this name
-                // also passes.
-                if (bo.Properties.RootItem.Item.Contains(selectedProjectName) && !bo.Properties.RootItem.IsDeleted)
+                // The root item must lie under the project's own path and must not be deleted.
+                if (bo.Properties.RootItem.Item.StartsWith("$/" + selectedProjectName + "/") && !bo.Properties.RootItem.IsDeleted)
                 {
                     branchList.Add(bo);
                 }
