@@ -441,7 +441,6 @@ namespace MergerProject
 
             }
 
-            // ChangeSetID is a string column, so this sort is by text. "100" comes before "99".
             mergeTable.DefaultView.Sort = "ChangeSetID asc";
             // ToTable copies the rows in view order, so the rows keep the sorted order when read
             // by index.
@@ -454,7 +453,7 @@ namespace MergerProject
         {
             DataTable mergeTable = new DataTable("MergeTable");
             mergeTable.Columns.Add("WorkitemId");
-            mergeTable.Columns.Add("ChangeSetID");
+            mergeTable.Columns.Add("ChangeSetID", typeof(int));
             mergeTable.Columns.Add("Title");
             mergeTable.Columns.Add("CheckInDate");
             mergeTable.Columns.Add("User");

@@ -224,11 +224,10 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
                     pendingChange.Source = change.Item.ServerItem;
                     pendingChange.SourceChangeset = changeset.ChangesetId;
                     conflicts.RemoveAll(c => c.Change == pendingChange);
-                    if (mine == before || mine == null && change.ChangeType.HasFlag(ChangeType.Add))
-                    {
-                        pendingChange.Content = change.Content;
+                    bool takesSource = mine == before || mine == null && change.ChangeType.HasFlag(ChangeType.Add);
+                    pendingChange.Content = takesSource ? change.Content : mine;
+                    if (takesSource)
                         status.NumOperations++;
-                    }
                     else
                     {
                         status.NumConflicts++;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using MergerProject;
 using Microsoft.TeamFoundation.Client;
@@ -23,6 +24,38 @@ public class MergerTests
 <WorkItem Id='100' WorkItemType='Bug' Title='Login fails' State='Active' TeamProject='Shop' ChangedBy='Dev One' Links='{0}' />
 {1}{2}</Collection>";
     const string BranchWorkspaces = "<Workspace Name='main'><Folder Server='$/Shop/Main' Local='main' /></Workspace><Workspace Name='dev'><Folder Server='$/Shop/Dev' Local='dev' /></Workspace>";
+
+    readonly StringBuilder log = new StringBuilder();
+    readonly List<string> pending = new List<string>(), conflicts = new List<string>();
+
+    public MergerTests()
+    {
+        Merger2013._loggerDelegate = text => log.Append(text);
+        Merger2013._pendingChangesDelegate = (text, clear, comment, workItemId) => pending.Add(text + " " + workItemId);
+        Merger2013._conflictsDelegate = (text, clear) => { if (clear) conflicts.Clear(); else conflicts.Add(text); };
+    }
+
+    // Answers each message box that opens during the call, as a person would, and returns their captions.
+    static List<string> Answer(Action call, params DialogResult[] answers)
+    {
+        var queue = new Queue<DialogResult>(answers);
+        var captions = new List<string>();
+        using (var timer = new Timer { Interval = 50 })
+        {
+            timer.Tick += (sender, e) =>
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+                    if (form.Modal && form.DialogResult == DialogResult.None)
+                    {
+                        captions.Add(form.Text);
+                        form.DialogResult = queue.Count > 0 ? queue.Dequeue() : DialogResult.Cancel;
+                    }
+            };
+            timer.Start();
+            call();
+        }
+        return captions;
+    }
 
     static Merger2013 Merger(string links, string extra, string workspaces, out string url)
     {
@@ -132,7 +165,75 @@ public class MergerTests
 <Changeset Id='4' Owner='Ann' Date='2014-03-08T10:00:00' Comment='Tools'><Change Path='$/Tools/x.txt' Type='Add'>x</Change></Changeset>", "100", "x");
         Assert.Equal("a\nB\nc", Local(merger, "main/a.txt"));
         Assert.Equal("a\nb\nc", Local(merger, "dev/a.txt"));
-        Assert.Equal(new object[] { "100", "3", "Fix b", "07.03.2014 10:11:12", "Ann", "False" }, merger.mergeTable.Rows.Cast<DataRow>().Single().ItemArray);
+        Assert.Equal(new object[] { "100", 3, "Fix b", "07.03.2014 10:11:12", "Ann", "False" }, merger.mergeTable.Rows.Cast<DataRow>().Single().ItemArray);
         Assert.Equal(new object[] { "3", "$/Shop/Main/a.txt", "Edit" }, merger.changeSetDetailsTable.Rows.Cast<DataRow>().Single().ItemArray);
+    }
+
+    const string FixB = "<Changeset Id='3' Owner='Ann' Date='2014-03-07T10:00:00' Comment='Fix b'><Change Path='$/Shop/Main/a.txt' Type='Edit'>a&#10;B&#10;c</Change></Changeset>";
+
+    [Fact]
+    public void MergeChangeSetChecksInThatChangesetsFilesWhenTheUserSaysYes()
+    {
+        Merger2013 merger = Prepare("3 5", FixB + "<Changeset Id='5' Owner='Ann' Date='2014-03-08T10:00:00' Comment='Add b'><Change Path='$/Shop/Main/b.txt' Type='Add'>x</Change></Changeset>", "100");
+        Assert.Equal(new[] { "Check-in" }, Answer(() => Assert.False(merger.MergeChangeSet("100", "5", "Add b", true)), DialogResult.No));
+        Assert.Equal(new[] { "$/Shop/Dev/b.txt 100" }, pending);
+
+        Assert.Equal(new[] { "Check-in" }, Answer(() => Assert.True(merger.MergeChangeSet("100", "3", "Fix b", true)), DialogResult.Yes));
+        Assert.Equal("a\nB\nc", Local(merger, "dev/a.txt"));
+        Assert.Contains("C3 merging...\r\nNumber of Files: 1\r\nNumber of Conflicts: 0\r\n", log.ToString());
+        Assert.Equal(new[] { "$/Shop/Dev/b.txt" }, merger.destWorkspace.GetPendingChanges().Select(p => p.ServerItem));
+        Assert.Equal("vstfs:///VersionControl/Changeset/6", merger.wiCollection.Single().Links.Last().LinkedArtifactUri);
+        merger.FillMergeTable();
+        Assert.Equal(new[] { "5" }, Column(merger.mergeTable, 1));
+    }
+
+    [Fact]
+    public void ConflictsAreAutoResolvedLineByLineElseLeftToTheDialog()
+    {
+        Merger2013 merger = Prepare("4 5", @"
+<Changeset Id='3' Owner='Ann' Date='2014-03-07T10:00:00' Comment='Dev'><Change Path='$/Shop/Dev/a.txt' Type='Edit'>A&#10;b&#10;z</Change></Changeset>
+<Changeset Id='4' Owner='Ann' Date='2014-03-08T10:00:00' Comment='Fix b'><Change Path='$/Shop/Main/a.txt' Type='Edit'>a&#10;B&#10;c</Change></Changeset>
+<Changeset Id='5' Owner='Ann' Date='2014-03-09T10:00:00' Comment='Fix c'><Change Path='$/Shop/Main/a.txt' Type='Edit'>a&#10;B&#10;C</Change></Changeset>", "100");
+        Assert.Equal(new[] { "Check-in" }, Answer(() => Assert.True(merger.MergeChangeSet("100", "4", "Fix b", true)), DialogResult.Yes));
+        Assert.Equal("A\nB\nz", Local(merger, "dev/a.txt"));
+
+        Assert.Equal(new[] { "Resolve conflicts" }, Answer(() => Assert.False(merger.MergeChangeSet("100", "5", "Fix c", true)), DialogResult.Cancel));
+        Assert.Equal(new[] { "$/Shop/Dev/a.txt" }, conflicts);
+
+        Assert.Equal(new[] { "Resolve conflicts" }, Answer(merger.ShowResolveConflictsDlg, DialogResult.Yes));
+        Assert.Empty(conflicts);
+        Assert.Equal("a\nB\nC", Local(merger, "dev/a.txt"));
+    }
+
+    [Fact]
+    public void OnlyCheckInChecksInTheNamedFilesOfTheLastMerge()
+    {
+        Merger2013 merger = Prepare("3", "<Changeset Id='3' Owner='Ann' Date='2014-03-07T10:00:00' Comment='Two'><Change Path='$/Shop/Main/a.txt' Type='Edit'>a</Change><Change Path='$/Shop/Main/b.txt' Type='Add'>b</Change></Changeset>", "100");
+        Answer(() => merger.MergeChangeSet("100", "3", "Two", true), DialogResult.No);
+        Assert.Equal(new[] { "Check-in" }, Answer(() => Assert.True(merger.OnlyCheckIn("100", "Two", new[] { "$/Shop/Dev/a.txt" })), DialogResult.Yes));
+        Assert.Equal(new[] { "$/Shop/Dev/b.txt" }, merger.destWorkspace.GetPendingChanges().Select(p => p.ServerItem));
+    }
+
+    [Fact]
+    public void StartBulkMergeMergesUnmarkedRowsInOrderAndStopsAtAConflict()
+    {
+        Merger2013 merger = Prepare("99 100 101 102", @"
+<Changeset Id='50' Owner='Ann' Date='2014-03-07T10:00:00' Comment='Dev'><Change Path='$/Shop/Dev/d.txt' Type='Add'>dev</Change></Changeset>
+<Changeset Id='99' Owner='Ann' Date='2014-03-08T10:00:00' Comment='Fix b'><Change Path='$/Shop/Main/a.txt' Type='Edit'>a&#10;B&#10;c</Change></Changeset>
+<Changeset Id='100' Owner='Ann' Date='2014-03-09T10:00:00' Comment='Fix b again'><Change Path='$/Shop/Main/a.txt' Type='Edit'>a&#10;BB&#10;c</Change></Changeset>
+<Changeset Id='101' Owner='Ann' Date='2014-03-10T10:00:00' Comment='Add d'><Change Path='$/Shop/Main/d.txt' Type='Add'>main</Change></Changeset>
+<Changeset Id='102' Owner='Ann' Date='2014-03-11T10:00:00' Comment='Add e'><Change Path='$/Shop/Main/e.txt' Type='Add'>e</Change></Changeset>", "100");
+        merger.bulkmergeStarted = true;
+        Assert.Equal(new[] { "Resolve conflicts", "" }, Answer(merger.StartBulkMerge, DialogResult.Cancel, DialogResult.OK));
+        Assert.Equal(new[] { "True", "True", "False", "False" }, Column(merger.mergeTable, 5));
+        Assert.Equal("a\nBB\nc", Local(merger, "dev/a.txt"));
+        Assert.Equal(new[] { "$/Shop/Dev/d.txt" }, conflicts);
+
+        log.Clear();
+        merger.bulkmergeStarted = true;
+        Assert.Equal(new[] { "Resolve conflicts", "" }, Answer(merger.StartBulkMerge, DialogResult.No, DialogResult.OK));
+        Assert.Equal(new[] { "True", "True", "True", "True" }, Column(merger.mergeTable, 5));
+        Assert.DoesNotContain("C99 merging", log.ToString());
+        Assert.Equal("e", Local(merger, "dev/e.txt"));
     }
 }
