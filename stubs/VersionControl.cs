@@ -56,7 +56,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
 
     public class VersionControlArtifactProvider
     {
-        const string ChangesetUri = "vstfs:///VersionControl/Changeset/";
         readonly VersionControlServer server;
 
         internal VersionControlArtifactProvider(VersionControlServer server)
@@ -67,7 +66,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
         public Changeset GetChangeset(Uri artifactUri)
         {
             string uri = artifactUri.OriginalString;
-            Changeset changeset = uri.StartsWith(ChangesetUri, StringComparison.OrdinalIgnoreCase) && int.TryParse(uri.Substring(ChangesetUri.Length), out int id)
+            Changeset changeset = uri.StartsWith(ExternalLink.ChangesetUri, StringComparison.OrdinalIgnoreCase) && int.TryParse(uri.Substring(ExternalLink.ChangesetUri.Length), out int id)
                 ? server.Changesets.FirstOrDefault(c => c.ChangesetId == id) : null;
             return changeset ?? throw new ArgumentException("No changeset at " + uri);
         }
@@ -283,7 +282,7 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             };
             Server.Changesets.Add(changeset);
             foreach (WorkItemCheckinInfo info in workItemChanges)
-                info.WorkItem.Links.Add(new ExternalLink("vstfs:///VersionControl/Changeset/" + changeset.ChangesetId));
+                info.WorkItem.Links.Add(new ExternalLink(ExternalLink.ChangesetUri + changeset.ChangesetId));
             pending.RemoveAll(changes.Contains);
             conflicts.RemoveAll(c => changes.Contains(c.Change));
             return changeset.ChangesetId;

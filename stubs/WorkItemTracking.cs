@@ -70,7 +70,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         {
             this.fields = fields;
             Links = ((string)fields.Attribute("Links") ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(id => new ExternalLink("vstfs:///VersionControl/Changeset/" + id)).ToList();
+                .Select(id => new ExternalLink(ExternalLink.ChangesetUri + id)).ToList();
         }
 
         public int Id => (int)fields.Attribute("Id");
@@ -83,6 +83,8 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
 
     public class ExternalLink
     {
+        internal const string ChangesetUri = "vstfs:///VersionControl/Changeset/";
+
         internal ExternalLink(string uri)
         {
             LinkedArtifactUri = uri;
