@@ -362,8 +362,11 @@ namespace MergerProject
                 FilteredWorkItemChangests fwic = new FilteredWorkItemChangests();
                 fwic.workitemID = wi.Id.ToString();
                 fwic.workitemDesc = wi.Title.ToString();
-                // Every external link on the work item is taken to point to a changeset artifact.
-                Changeset[] changesets = wi.Links.OfType<ExternalLink>().Select(link => artifactProvider.GetChangeset(
+                // Only the external links to changeset artifacts are taken; links to builds,
+                // versioned items or test results are skipped.
+                Changeset[] changesets = wi.Links.OfType<ExternalLink>()
+                .Where(link => link.LinkedArtifactUri.StartsWith("vstfs:///VersionControl/Changeset/", StringComparison.OrdinalIgnoreCase))
+                .Select(link => artifactProvider.GetChangeset(
                 new Uri(link.LinkedArtifactUri))).ToArray();
 
                 foreach (Changeset chngSet in changesets)

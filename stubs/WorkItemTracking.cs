@@ -70,7 +70,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         {
             this.fields = fields;
             Links = ((string)fields.Attribute("Links") ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(id => new ExternalLink(ExternalLink.ChangesetUri + id)).ToList();
+                .Select(id => new ExternalLink(id.StartsWith("vstfs:") ? id : ExternalLink.ChangesetUri + id)).ToList();
         }
 
         public int Id => (int)fields.Attribute("Id");

@@ -160,7 +160,7 @@ public class MergerTests
     [Fact]
     public void FillMergeTableListsTheUnmergedChangesetsOfTheSourceBranch()
     {
-        Merger2013 merger = Prepare("1 3 4", @"
+        Merger2013 merger = Prepare("1 3 4 vstfs:///Build/Build/7", @"
 <Changeset Id='3' Owner='Ann' Date='2014-03-07T10:11:12' Comment='Fix b'><Change Path='$/Shop/Main/a.txt' Type='Edit'>a&#10;B&#10;c</Change></Changeset>
 <Changeset Id='4' Owner='Ann' Date='2014-03-08T10:00:00' Comment='Tools'><Change Path='$/Tools/x.txt' Type='Add'>x</Change></Changeset>", "100", "x");
         Assert.Equal("a\nB\nc", Local(merger, "main/a.txt"));
