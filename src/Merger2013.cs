@@ -566,6 +566,8 @@ namespace MergerProject
         public DataTable getUserWorkItemListTable()
         {
             DataTable temp = new DataTable();
+            // A list of its own, so that the work items of the merge table stay as they are.
+            WorkItemCollection userWorkItems = null;
             try
             {               
                 string queryWIData = "select" +
@@ -584,7 +586,7 @@ namespace MergerProject
 
                 if (queryURL != null)
                 {
-                    wiCollection = workItemStore.Query(queryURL.QueryText, queryContext);
+                    userWorkItems = workItemStore.Query(queryURL.QueryText, queryContext);
                 }
             }
             catch (Exception ex)
@@ -594,12 +596,13 @@ namespace MergerProject
             temp.Columns.Add("wiid");
             temp.Columns.Add("desc");
 
-            for (int i = 0; i < wiCollection.Count; i++)
+            // When the query failed, the table is left empty.
+            for (int i = 0; userWorkItems != null && i < userWorkItems.Count; i++)
             {
                 DataRow dr = temp.NewRow();
-                dr[0] = wiCollection[i].Id;
+                dr[0] = userWorkItems[i].Id;
                 // The second column shows the id and the title, for example "1234=>Login fails".
-                dr[1] = wiCollection[i].Id + "=>" + wiCollection[i].Title;
+                dr[1] = userWorkItems[i].Id + "=>" + userWorkItems[i].Title;
 
                 temp.Rows.Add(dr);
             }

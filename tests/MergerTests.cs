@@ -175,6 +175,8 @@ public class MergerTests
     public void MergeChangeSetChecksInThatChangesetsFilesWhenTheUserSaysYes()
     {
         Merger2013 merger = Prepare("3 5", FixB + "<Changeset Id='5' Owner='Ann' Date='2014-03-08T10:00:00' Comment='Add b'><Change Path='$/Shop/Main/b.txt' Type='Add'>x</Change></Changeset>", "100");
+        merger.selectedUser = "Ann";
+        merger.getUserWorkItemListTable();
         Assert.Equal(new[] { "Check-in" }, Answer(() => Assert.False(merger.MergeChangeSet("100", "5", "Add b", true)), DialogResult.No));
         Assert.Equal(new[] { "$/Shop/Dev/b.txt 100" }, pending);
 
