@@ -373,12 +373,10 @@ namespace MergerProject
                 {
                     bool contain = false;
                     bool shoulduse = false;
-                    // Only the first change of the changeset decides whether the changeset belongs
-                    // to the source branch. A delete is kept even if its path lies outside the
-                    // source branch.
-                    if ((chngSet.Changes[0].Item.ItemType == ItemType.File || chngSet.Changes[0].Item.ItemType == ItemType.Folder) &&
-                        (chngSet.Changes[0].Item.ServerItem.Contains(sourceBranchServerPath)
-                        || chngSet.Changes[0].ChangeType == ChangeType.Delete))
+                    // The changeset belongs to the source branch when any of its changes lies in
+                    // the source branch.
+                    if (chngSet.Changes.Any(change => (change.Item.ItemType == ItemType.File || change.Item.ItemType == ItemType.Folder) &&
+                        change.Item.ServerItem.Contains(sourceBranchServerPath)))
                     {
                         shoulduse = true;
                         List<string> changesets2 = new List<string>();
@@ -658,6 +656,9 @@ namespace MergerProject
 
         public void DetermineWorkSpaces(string sourceBranch, string destBranch)
         {
+            // The workspaces of an earlier call are not kept for branches that have none.
+            sourceWorkspace = null;
+            destWorkspace = null;
             WorkspaceInfo[] infos = Workstation.Current.GetAllLocalWorkspaceInfo();
             for (int i = 0; i < infos.Length; i++)
             {
@@ -787,9 +788,9 @@ namespace MergerProject
                         // The details table stores source-branch paths, so the target prefix of
                         // each pending change is mapped back to the source prefix before matching.
                         // For example, "$/P/Dev/a.cs" under target "$/P/Dev" and source "$/P/Main"
-                        // becomes "$/P/Main/a.cs". Any pending change that matches no file of this
-                        // changeset is left out of the check-in.
-                        if (pc.ServerItem.Replace(targetBranchServerPath, sourceBranchServerPath).Contains(row[1].ToString()))   
+                        // becomes "$/P/Main/a.cs". Any pending change that is not exactly an item
+                        // of this changeset is left out of the check-in.
+                        if (pc.ServerItem.Replace(targetBranchServerPath, sourceBranchServerPath) == row[1].ToString())
                         {
                             shouldAdd = true;
                             break;
