@@ -227,8 +227,7 @@ namespace MergerProject
             {
                 foreach (var server in myCustomServerList.serverList)
                 {
-                    TFSServer customServer = server;
-                    RegisteredTfsConnections.RegisterProjectCollection(TfsTeamProjectCollectionFactory.GetTeamProjectCollection(new Uri(customServer.TfsUrl)));
+                    RegisteredTfsConnections.RegisterProjectCollection(TfsTeamProjectCollectionFactory.GetTeamProjectCollection(new Uri(server.TfsUrl)));
                 }
             }
             registeredProjectCollection = RegisteredTfsConnections.GetProjectCollections();
@@ -255,10 +254,9 @@ namespace MergerProject
             {
                 foreach (var server in myCustomServerList.serverList)
                 {
-                    TFSServer customServer = server;
-                    if (customServer.TfsUrl.Contains(url))
+                    if (server.TfsUrl.Contains(url))
                     {
-                        teamProjectCollection = TfsTeamProjectCollectionFactory.GetTeamProjectCollection(new Uri(customServer.TfsUrl));
+                        teamProjectCollection = TfsTeamProjectCollectionFactory.GetTeamProjectCollection(new Uri(server.TfsUrl));
                         exist = true;
                         break;
                     }
@@ -361,7 +359,7 @@ namespace MergerProject
             {
                 FilteredWorkItemChangests fwic = new FilteredWorkItemChangests();
                 fwic.workitemID = wi.Id.ToString();
-                fwic.workitemDesc = wi.Title.ToString();
+                fwic.workitemDesc = wi.Title;
                 // Only the external links to changeset artifacts are taken; links to builds,
                 // versioned items or test results are skipped.
                 Changeset[] changesets = wi.Links.OfType<ExternalLink>()
@@ -771,7 +769,7 @@ namespace MergerProject
                     break;
                 }
             }
-            WorkItemCheckinInfo[] checkInInfo = new WorkItemCheckinInfo[1]; ;
+            WorkItemCheckinInfo[] checkInInfo = new WorkItemCheckinInfo[1];
             // The check-in associates the work item with the changeset. It does not change the
             // work item's state.
             checkInInfo[0] = new WorkItemCheckinInfo(wi, WorkItemCheckinAction.Associate);
@@ -904,7 +902,7 @@ namespace MergerProject
                     break;
                 }
             }
-            WorkItemCheckinInfo[] checkInInfo = new WorkItemCheckinInfo[1]; ;
+            WorkItemCheckinInfo[] checkInInfo = new WorkItemCheckinInfo[1];
             checkInInfo[0] = new WorkItemCheckinInfo(wi, WorkItemCheckinAction.Associate);
 
 
