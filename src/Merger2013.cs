@@ -340,13 +340,13 @@ namespace MergerProject
                 ids += idValue;
             }
 
-            QueryDefinition queryURL = new QueryDefinition("CustomQuery", string.Format(queryWIData, ids));
+            QueryDefinition queryDefinition = new QueryDefinition("CustomQuery", string.Format(queryWIData, ids));
             Dictionary<string, string> queryContext = new Dictionary<string, string>();
             queryContext.Add("project", selectedProjectName);
 
-            if (queryURL != null)
+            if (queryDefinition != null)
             {
-                result = workItemStore.Query(queryURL.QueryText, queryContext);
+                result = workItemStore.Query(queryDefinition.QueryText, queryContext);
             }
             return result;
         }
@@ -377,12 +377,12 @@ namespace MergerProject
                         change.Item.ServerItem.Contains(sourceBranchServerPath)))
                     {
                         shoulduse = true;
-                        List<string> changesets2 = new List<string>();
-                        changesets2.Add(targetBranchServerPath);
+                        List<string> targetBranches = new List<string>();
+                        targetBranches.Add(targetBranchServerPath);
                         ExtendedMerge[] merges = versionControlServer.TrackMerges(
                            new int[] { chngSet.ChangesetId },
                            new ItemIdentifier(sourceBranchServerPath),
-                           changesets2.Select(b => new ItemIdentifier(b)).ToArray(),
+                           targetBranches.Select(b => new ItemIdentifier(b)).ToArray(),
                            null);
                         // Any merge record from the source to the target for this changeset counts
                         // as already merged, and the changeset is not listed.
@@ -573,16 +573,16 @@ namespace MergerProject
              "and [System.State] <> '15-Production (Closed)' and [System.ChangedBy] = @user  order by" +
              "[System.Id] desc";
 
-                QueryDefinition queryURL = new QueryDefinition("CustomQuery", queryWIData);
+                QueryDefinition queryDefinition = new QueryDefinition("CustomQuery", queryWIData);
                 Dictionary<string, string> queryContext = new Dictionary<string, string>();
                 queryContext.Add("project", selectedProjectName);
                 // Work items are matched on who last changed them, not on who they are assigned
                 // to.
                 queryContext.Add("user", selectedUser);
 
-                if (queryURL != null)
+                if (queryDefinition != null)
                 {
-                    userWorkItems = workItemStore.Query(queryURL.QueryText, queryContext);
+                    userWorkItems = workItemStore.Query(queryDefinition.QueryText, queryContext);
                 }
             }
             catch (Exception ex)
